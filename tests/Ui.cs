@@ -18,7 +18,7 @@ namespace tests
 	{
 		/// <summary>The text of each message box answered, in order.</summary>
 		public readonly List<string> Boxes = new List<string>();
-		/// <summary>Gives the text of the button that answers a box; OK (its first) by default.</summary>
+		/// <summary>Gives the text of the button that answers a box; a box without it gets its first.</summary>
 		public Func<string, string> Answer = text => null;
 		/// <summary>
 		/// Set where the main form closes inside Application.DoEvents: Mono drops the quit message
@@ -58,7 +58,7 @@ namespace tests
 			thread.IsBackground = true;
 			thread.Start();
 			bool ended = false;
-			for (int i = 0; i < 1500 && !ended; i++)
+			for (int i = 0; i < 600 && !ended; i++)
 				ended = thread.Join(100) || QuitLost && steps.Count == 0 && !busy && Application.OpenForms.Count == 0;
 			over = true;
 			Application.ThreadException -= onError;
@@ -80,13 +80,9 @@ namespace tests
 				else if (answered.Add(form))
 				{
 					Boxes.Add(text);
-					string answer = Answer(text);
-					foreach (Button b in (Button[])Get(form, "buttons"))
-						if (b != null && (answer == null || b.Text == answer))
-						{
-							b.PerformClick();
-							break;
-						}
+					Button[] buttons = (Button[])Get(form, "buttons");
+					Button answer = Array.Find(buttons, b => b != null && b.Text == Answer(text));
+					(answer ?? buttons[0]).PerformClick();
 				}
 			}
 			if (busy || steps.Count == 0)
