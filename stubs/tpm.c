@@ -230,10 +230,6 @@ static uint32_t transmit(const uint8_t *in, uint32_t inlen, uint8_t *out, uint32
 	default:
 		rc = TPM_BAD_ORDINAL;
 	}
-	if (rc != TPM_SUCCESS) {
-		len = HEADER;
-		reply[1] = TAG_RSP_COMMAND;
-	}
 	put32(reply + 2, len);
 	put32(reply + 6, rc);
 	if (len > *outlen)
