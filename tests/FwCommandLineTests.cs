@@ -62,7 +62,7 @@ namespace tests
 				RedirectStandardInput = true,
 				RedirectStandardOutput = true,
 			};
-			foreach (string name in new[] { "TPM_OWNER", "TPM_FLAGS", "TPM_FW", "TPM_ROM", "TPM_EK" })
+			foreach (string name in FwWindowTests.Settings)
 				info.EnvironmentVariables.Remove(name);
 			info.EnvironmentVariables["MONO_IOMAP"] = "all";
 			foreach (var pair in env)

@@ -13,6 +13,8 @@ namespace tests
 	/// </summary>
 	public class FwWindowTests : IDisposable
 	{
+		/// <summary>The TPM stand-in's settings, each cleared before a test.</summary>
+		public static readonly string[] Settings = { "TPM_OWNER", "TPM_FLAGS", "TPM_FW", "TPM_ROM", "TPM_EK" };
 		readonly string folder = AppDomain.CurrentDomain.BaseDirectory;
 		readonly string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 		readonly Ui ui = new Ui();
@@ -22,7 +24,7 @@ namespace tests
 		{
 			Directory.CreateDirectory(temp);
 			Environment.CurrentDirectory = folder;
-			foreach (string name in new[] { "TPM_OWNER", "TPM_FLAGS", "TPM_FW", "TPM_ROM", "TPM_EK" })
+			foreach (string name in Settings)
 				Environment.SetEnvironmentVariable(name, null);
 			// Main runs once a process: what it leaves in the statics is cleared as a new process has it.
 			Form1.tpmlib.usedDll = Form1.NODLL;
