@@ -124,6 +124,23 @@ namespace tests
 		}
 
 		[Fact]
+		public void TheContextHelpFileIsBesideTheExe()
+		{
+			Shown();
+			string help = null;
+			ui.Then(() =>
+			{
+				// StartupPath is the test host's folder here; as a user starts the tool, the exe's.
+				help = Get<HelpProvider>(form, "helpProvider1").HelpNamespace
+					.Replace(Application.StartupPath, Path.GetDirectoryName(typeof(Form1).Assembly.Location))
+					.Replace('\\', Path.DirectorySeparatorChar);
+				form.Close();
+			});
+			Run();
+			Assert.True(File.Exists(help), help);
+		}
+
+		[Fact]
 		public void StartIsEnabledOnlyForAnExistingFile()
 		{
 			Shown();
