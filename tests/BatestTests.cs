@@ -160,6 +160,21 @@ namespace tests
 		}
 
 		[Fact]
+		public unsafe void MessagesThatShowNoPromptAreNotACancel()
+		{
+			int first = -1, ignored = -1;
+			// As the provider may call back: a progress state before any prompt was ever shown,
+			// and after a Capture has removed its prompt, the step code that has no case.
+			ui.Then(() => first = form.localCallback(null, 4, 0, 0, 50, null));
+			RunTest(0);
+			ui.Then(() => ignored = form.localCallback(null, BioAPITestAppForm.MESSAGE_PROVIDED, 0, 13, 0, null));
+			Done();
+			Run();
+			Assert.Equal(BioAPITestAppForm.REMOVE_PROMPT, first);
+			Assert.Equal(BioAPITestAppForm.REMOVE_PROMPT, ignored);
+		}
+
+		[Fact]
 		public void TouchSensorPromptsTouchesAndABadTouchAgain()
 		{
 			Environment.SetEnvironmentVariable("BSP_SENSOR", "touch");

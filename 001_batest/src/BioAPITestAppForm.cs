@@ -42,9 +42,9 @@ namespace batest
         public int lState = -1;
         public int lMsg = -1;
         /// <summary>
-        /// Starts true so that a prompt closed before any REMOVE_PROMPT counts as a user cancel.
+        /// Starts false: no prompt has been shown, so nothing can have been cancelled yet.
         /// </summary>
-        public bool cancelled = true;
+        public bool cancelled = false;
         public unsafe BioAPITestAppForm()
         {
             InitializeComponent();
@@ -65,7 +65,9 @@ namespace batest
 
             if (lState == MESSAGE_PROVIDED)
             {
-                // Any prompt message re-arms cancel detection; only REMOVE_PROMPT clears it.
+                // Any prompt message re-arms cancel detection; only REMOVE_PROMPT clears it, and a
+                // message with no case leaves it as it was.
+                bool wasCancelled = cancelled;
                 cancelled = true;
                 switch (lMsg)
                 {
@@ -74,6 +76,7 @@ namespace batest
                         {
                             dlg = new FPDialog();
                         }
+                        dlg.SetMessageLabel("Swipe Your Finger on the sensor");
                         dlg.Show();
                         dlg.Refresh();
                         break;
@@ -194,6 +197,10 @@ namespace batest
                         dlg.Close();
                         cancelled = false;
                         break;
+
+                    default:
+                        cancelled = wasCancelled;
+                        break;
                 }
             }
             // Cancel is reported only when a prompt was active and the dialog no longer exists,
@@ -295,6 +302,8 @@ namespace batest
             UInt32 bresult, fARA, fRRA;
 
             UInt32 retVal = 0;
+            // A new operation starts with no prompt up, whatever ended the one before.
+            cancelled = false;
             switch (selectedIndex)
             {
                 case 0:
