@@ -135,6 +135,7 @@ namespace tests
 			Tool("", image + " /b");
 			Assert.Contains("The TPM firmware was upgraded.\n", output);
 			Assert.DoesNotContain("Restart now?", output);
+			Assert.Empty(windows);
 			Assert.Equal(0, exitCode);
 		}
 

@@ -196,7 +196,7 @@ namespace tests
 			ui.Answer = text => "Yes";
 			Press("Done");
 			Run();
-			Assert.Equal("NoPrivilege", ui.Boxes[1]);
+			Assert.Equal("The computer was not restarted: the shutdown privilege could not be enabled.", ui.Boxes[1]);
 		}
 
 		[Fact]

@@ -176,7 +176,7 @@ namespace fwupgrdtool
 
 			//fill Open dialog file name and initial dir
 			openFileDialog1.Filter = resources.GetString("OpenDialogFilter");
-			openFileDialog1.InitialDirectory = Application.ExecutablePath;
+			openFileDialog1.InitialDirectory = Application.StartupPath;
 		}
 
 		public bool updateProgressBar(int steps)
@@ -195,9 +195,19 @@ namespace fwupgrdtool
 
 			// The image file is a 432-byte descriptor, then two 256-byte signatures with the code
 			// between them. For a 100,000-byte file, codeSize = 100000 - 432 - 512 = 99,056. A
-			// file shorter than 944 bytes makes codeSize negative and the array allocation below
-			// fails.
+			// file shorter than 944 bytes makes codeSize negative: it is no image, and nothing is
+			// sent to the TPM.
 			codeSize =	(int) (fsSrc.Length  - SCL_SIZE - SIGSIZE*2);
+			if (codeSize < 0)
+			{
+				fsSrc.Close();
+				MsgBytes = new ASCIIEncoding().GetBytes(resources.GetString("FileTooShort")+NewLine);
+				if (!clMode)
+					MessageBox.Show(resources.GetString("FileTooShort"),resources.GetString("AppTitle"));
+				else
+					System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
+				return false;
+			}
 
 			// fwimage holds everything after the descriptor. Bytes 0..255 are the signature sent
 			// with the start command, then codeSize bytes of code, then the 256-byte signature
@@ -254,9 +264,10 @@ namespace fwupgrdtool
 				}
 			}
 
-			// Any result above 1 is a TPM or driver code. It is shown as eight hex digits, and the
-			// same hex string is used as the resource key for its description.
-			if (result > 1)
+			// Any result other than 0 and 1 is a TPM or driver code (a driver's may have the high bit
+			// set, so be negative here). It is shown as eight hex digits, and the same hex string is
+			// used as the resource key for its description.
+			if (result > 1 || result < 0)
 			{
 				if (!clMode)
 				{
@@ -994,10 +1005,11 @@ namespace fwupgrdtool
 					}
 					else
 					{
-						MessageBox.Show("NoPrivilege");
+						MessageBox.Show(resources.GetString("NoPrivilege"));
 					}
 				}
-				else
+				// A batch run is unattended: nothing may wait for an answer.
+				else if (!batchMode)
 				{
 					MessageBox.Show("Shutdown option not chosen. will not shutdown");
 				}
@@ -1074,7 +1086,7 @@ namespace fwupgrdtool
 				rng.GetBytes(continueAuthSession);
 
 				ret = TPM_OIAP(&authHandle, nonceEven);
-				if (ret > 0)
+				if (ret != 0)
 				{
 					return ret;
 				}
@@ -1230,7 +1242,7 @@ namespace fwupgrdtool
 				progressBar1.Maximum = codeSize;
 
 				// The window close command stays greyed while chunks are in flight. It is
-				// re-enabled once the final command returns.
+				// re-enabled once the final command returns, or a chunk fails.
 				ToggleCloseButton(this,0);
 				button1.Enabled = false;
 				Cursor.Current = Cursors.WaitCursor;
@@ -1265,6 +1277,7 @@ namespace fwupgrdtool
 					}
 					else
 					{
+						ToggleCloseButton(this,1);
 						button1.Enabled = true;
 						Cursor.Current = Cursors.Default;
 						return ret;
