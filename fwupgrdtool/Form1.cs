@@ -151,7 +151,7 @@ namespace fwupgrdtool
 			UpdateUI();
 
 			updater1 = new updater();
-			updater1.Delegerer += new fwupgrdtool.updater.DelegatEn(this.updateProgressBar);
+			updater1.Update += new fwupgrdtool.updater.UpdateHandler(this.updateProgressBar);
 
 			// add About to application menu
 			AppendMenu(GetSystemMenu(this.Handle,false),0xA00,0,null);

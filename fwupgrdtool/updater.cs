@@ -10,21 +10,21 @@ namespace fwupgrdtool
 		/// <summary>
 		/// the upgrade step; steps is the progress to start from
 		/// </summary>
-		public delegate bool DelegatEn(int steps);
+		public delegate bool UpdateHandler(int steps);
 
 		/// <summary>
 		/// raised on the worker thread to run the upgrade
 		/// </summary>
-		public event DelegatEn Delegerer;
+		public event UpdateHandler Update;
 
 		/// <summary>
 		/// thread start: runs the upgrade
 		/// </summary>
 		public void updaterThread()
 		{
-			if (Delegerer != null)
+			if (Update != null)
 			{
-				Delegerer(0);
+				Update(0);
 			}
 		}
 	}
