@@ -151,7 +151,7 @@ namespace fwupgrdtool
 			UpdateUI();
 
 			updater1 = new updater();
-			updater1.Update += new fwupgrdtool.updater.UpdateHandler(this.updateProgressBar);
+			updater1.Update += new fwupgrdtool.updater.UpdateHandler(this.upgradeFromFile);
 
 			// add About to application menu
 			AppendMenu(GetSystemMenu(this.Handle,false),0xA00,0,null);
@@ -179,7 +179,7 @@ namespace fwupgrdtool
 			openFileDialog1.InitialDirectory = Application.StartupPath;
 		}
 
-		public bool updateProgressBar(int steps)
+		public bool upgradeFromFile(int steps)
 		{
 
 			byte[] MsgBytes;
@@ -1030,7 +1030,7 @@ namespace fwupgrdtool
 			}
 			else
 			{
-				updateProgressBar(0);
+				upgradeFromFile(0);
 			}
 		}
 
@@ -1170,7 +1170,7 @@ namespace fwupgrdtool
 					hmac = hmacsha.ComputeHash(authInData);
 					
 					// A single mismatching byte rejects the response and returns AUTH_FAILURE. The
-					// password retries in updateProgressBar depend on this value.
+					// password retries in upgradeFromFile depend on this value.
 					for (int index =0; index<hmac.Length; index++)
 					{
 						if (hmac[index]!= CmdResult[checkBit-20+index])
@@ -1317,7 +1317,7 @@ namespace fwupgrdtool
 				button1.Enabled = true;
 
 				// The button text is what records the outcome. button1_Click, doFirmwareUpgrade
-				// and updateProgressBar all compare against it.
+				// and upgradeFromFile all compare against it.
 				if (ret == 0)
 				{
 					button1.Text = resources.GetString("DoneStr");
