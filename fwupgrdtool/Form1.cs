@@ -469,10 +469,10 @@ namespace fwupgrdtool
 			byte[] MsgBytes;
 			StringBuilder sysdir = new StringBuilder(256);
 			uint dllstat;
-			bool commandline=false;
+			bool getfwver=false;
 			bool gettpmver = false;
 			bool HelpRequested = false;
-			bool htpmcheck = false;
+			bool createEKRequested = false;
 
 			// The form is built before any TPM query, so upgradeInfo is still all zero in the
 			// constructor. Visibility of the password field is set again below.
@@ -583,7 +583,7 @@ namespace fwupgrdtool
 					else if (args.Length==1 
 						&& (args[0]=="/v" || args[0]=="/V"))
 					{
-						commandline = true;
+						getfwver = true;
 					}
 					else
 					{
@@ -677,14 +677,14 @@ namespace fwupgrdtool
 								&& (args[0]=="/k" || args[0]=="/K"))
 							{
 								myform.TPM_CreateEKPair();
-								htpmcheck = true;
+								createEKRequested = true;
 							}
 							else if(args.Length==2
 								&& (args[0]=="/k" || args[0]=="/K")
 								&& (args[1]=="/b"))
 							{
 								myform.TPM_CreateEKPair();
-								htpmcheck = true;
+								createEKRequested = true;
 								myform.batchMode = true;
 							}
 							else if (args.Length > 2)
@@ -734,7 +734,7 @@ namespace fwupgrdtool
 					MsgBytes = new ASCIIEncoding().GetBytes("\r\nExitCode = "+((int) Environment.ExitCode)+NewLineSpl);
 					System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
 				}
-				else if (commandline)
+				else if (getfwver)
 				{
 					// The /v exit code is the two bFWVersion bytes read big-endian. It stays 0 if
 					// no version was read.
@@ -750,10 +750,10 @@ namespace fwupgrdtool
 				// without /b. Exit codes 3 and 4 and the version queries do not wait.
 				if (
 					(   !gettpmver && Environment.ExitCode != 3 && 
-						!commandline && Environment.ExitCode != 4 &&
+						!getfwver && Environment.ExitCode != 4 &&
 						Environment.ExitCode != 0 ) ||
 						(HelpRequested ||
-						(htpmcheck && !myform.batchMode) 
+						(createEKRequested && !myform.batchMode) 
 					) )
 				{
 					MsgBytes = new ASCIIEncoding().GetBytes(NewLineSpl+resources.GetString("Prompt")+NewLineSpl);
@@ -888,12 +888,12 @@ namespace fwupgrdtool
 			}
 			else
 			{
-				string digest = resources.GetString("UpgradeInfo")+status.ToString("X8")+NewLine+resources.GetString(status.ToString("X8"));
-				MsgBytes = new ASCIIEncoding().GetBytes(digest+NewLine);
+				string message = resources.GetString("UpgradeInfo")+status.ToString("X8")+NewLine+resources.GetString(status.ToString("X8"));
+				MsgBytes = new ASCIIEncoding().GetBytes(message+NewLine);
 
 				if (!clMode)
 				{
-					MessageBox.Show(digest,resources.GetString("AppTitle"));
+					MessageBox.Show(message,resources.GetString("AppTitle"));
 				}
 				else
 				{
@@ -1038,14 +1038,14 @@ namespace fwupgrdtool
 		{
 			// buffers for authorization
 			uint authHandle;
-			byte[] continueAuthSession = new byte[TCPA_NONCE_SIZE];
+			byte[] nonceOdd = new byte[TCPA_NONCE_SIZE];
 			byte[] hmac = new byte[TCPA_HASH_SIZE];
 			byte[] nonceEven = new byte[TCPA_NONCE_SIZE];
-			byte[] inParamDigest = new byte[TCPA_HASH_SIZE];
-			byte[] paramSize = new byte[8];
+			byte[] outParamDigest = new byte[TCPA_HASH_SIZE];
+			byte[] outParamDigestInput = new byte[8];
 			byte[] Cmdbuffer = new byte[5];
 			byte[] authInData = new byte[TCPA_HASH_SIZE+TCPA_NONCE_SIZE*2+1];
-			byte[] tmpHash1 = new byte[TCPA_HASH_SIZE];
+			byte[] inParamDigest = new byte[TCPA_HASH_SIZE];
 
 			// internal vars
 			uint oStatus;
@@ -1061,7 +1061,7 @@ namespace fwupgrdtool
 
 			// for offsets
 			int codeOffset=SIGSIZE;
-			int checkBit;
+			int responseSize;
 
 			byte[] fieldUpgradeCmd = new byte[256];
 			byte[] CmdResult = new byte[64];
@@ -1080,10 +1080,10 @@ namespace fwupgrdtool
 			// Main into the owner-password branch.
 			if ((upgradeInfo[3] & 0x02) == 0x02)
 			{
-				// The random bytes serve as nonceOdd. The same buffer is reused for both the
-				// outgoing and the response HMAC, so it must not change in between.
+				// nonceOdd is random. The same buffer is reused for both the outgoing and the
+				// response HMAC, so it must not change in between.
 				RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
-				rng.GetBytes(continueAuthSession);
+				rng.GetBytes(nonceOdd);
 
 				ret = TPM_OIAP(&authHandle, nonceEven);
 				if (ret != 0)
@@ -1100,13 +1100,13 @@ namespace fwupgrdtool
 						0, Cmdbuffer, 0,4);
 					Cmdbuffer[4] = fieldUpgradeCmd[TCPA_DATA_OFFSET];
 					SHA1 sha = new SHA1CryptoServiceProvider();
-					tmpHash1 = sha.ComputeHash(Cmdbuffer);
+					inParamDigest = sha.ComputeHash(Cmdbuffer);
 					
 					//Create authorization HMAC
 					authInData[60] = (byte) 0x00;
-					Array.Copy(tmpHash1,0,authInData,0,TCPA_HASH_SIZE);
+					Array.Copy(inParamDigest,0,authInData,0,TCPA_HASH_SIZE);
 					Array.Copy(nonceEven, 0, authInData, TCPA_HASH_SIZE, TCPA_HASH_SIZE);
-					Array.Copy(continueAuthSession,0,authInData,TCPA_HASH_SIZE*2,TCPA_HASH_SIZE);
+					Array.Copy(nonceOdd,0,authInData,TCPA_HASH_SIZE*2,TCPA_HASH_SIZE);
 
 					HMACSHA1 hmacsha = new HMACSHA1((byte[]) ownpass);
 					hmac = hmacsha.ComputeHash(authInData);
@@ -1115,7 +1115,7 @@ namespace fwupgrdtool
 					Array.Copy(BitConverter.GetBytes(workLen),0,fieldUpgradeCmd,cmdLen,4);
 					cmdLen += 4;
 
-					Array.Copy(continueAuthSession,0,fieldUpgradeCmd,cmdLen,20);		// continueAuthSession
+					Array.Copy(nonceOdd,0,fieldUpgradeCmd,cmdLen,20);		// nonceOdd
 					cmdLen += 20;
 
 					fieldUpgradeCmd[cmdLen] = (byte) 0x00;					// continue authsession boolean
@@ -1145,26 +1145,25 @@ namespace fwupgrdtool
 
 				if ((upgradeInfo[3] & 0x02) == 0x02)
 				{
-					// checkBit is the response's total size, taken from offset 2. The response
-					// HMAC is the last 20 bytes, the continue flag is the byte before it, and
-					// nonceEven is the 20 bytes before that. For a 51-byte reply: HMAC at 31..50,
-					// flag at 30, nonce at 10..29.
-					checkBit = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(CmdResult,2));
+					// The response's total size is at offset 2. The response HMAC is the last 20
+					// bytes, the continue flag is the byte before it, and nonceEven is the 20 bytes
+					// before that. For a 51-byte reply: HMAC at 31..50, flag at 30, nonce at 10..29.
+					responseSize = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(CmdResult,2));
 					// The return code is copied without byte swapping, so it stays in wire order.
 					// The ordinal is swapped to big-endian. The 8 hashed bytes are returnCode ||
 					// ordinal.
-					Array.Copy(BitConverter.GetBytes((int) BitConverter.ToInt32(CmdResult,TCPA_RETURN_OFFSET)),0,paramSize,0,4);
-					Array.Copy(BitConverter.GetBytes((int) IPAddress.HostToNetworkOrder((int) TPM_ORD_FieldUpgrade)),0,paramSize,4,4);
+					Array.Copy(BitConverter.GetBytes((int) BitConverter.ToInt32(CmdResult,TCPA_RETURN_OFFSET)),0,outParamDigestInput,0,4);
+					Array.Copy(BitConverter.GetBytes((int) IPAddress.HostToNetworkOrder((int) TPM_ORD_FieldUpgrade)),0,outParamDigestInput,4,4);
 					SHA1 sha = new SHA1CryptoServiceProvider();
-					inParamDigest = sha.ComputeHash(paramSize);
+					outParamDigest = sha.ComputeHash(outParamDigestInput);
 
 					// The flag byte takes the response's own continue flag. The outgoing HMAC used
 					// 0 in this position.
-					authInData[60] = CmdResult[checkBit-20-1];
+					authInData[60] = CmdResult[responseSize-20-1];
 
-					Array.Copy(inParamDigest,0,authInData,0,TCPA_HASH_SIZE);
-					Array.Copy(CmdResult,checkBit-TCPA_HASH_SIZE*2-1,authInData, TCPA_HASH_SIZE,TCPA_HASH_SIZE);
-					Array.Copy(continueAuthSession,0,authInData,TCPA_HASH_SIZE*2,TCPA_HASH_SIZE);
+					Array.Copy(outParamDigest,0,authInData,0,TCPA_HASH_SIZE);
+					Array.Copy(CmdResult,responseSize-TCPA_HASH_SIZE*2-1,authInData, TCPA_HASH_SIZE,TCPA_HASH_SIZE);
+					Array.Copy(nonceOdd,0,authInData,TCPA_HASH_SIZE*2,TCPA_HASH_SIZE);
 
 					HMACSHA1 hmacsha = new HMACSHA1((byte[]) ownpass);
 					hmac = hmacsha.ComputeHash(authInData);
@@ -1173,7 +1172,7 @@ namespace fwupgrdtool
 					// password retries in upgradeFromFile depend on this value.
 					for (int index =0; index<hmac.Length; index++)
 					{
-						if (hmac[index]!= CmdResult[checkBit-20+index])
+						if (hmac[index]!= CmdResult[responseSize-20+index])
 						{
 							if (!clMode)
 							{
