@@ -251,9 +251,9 @@ namespace batest
             [DllImport("brcmbsp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true)]
             unsafe public extern static int BSP_Capture(uint baHandle, uint purpose, UInt32* newFeatureSet, uint timeout, UInt32* auditData);
             [DllImport("brcmbsp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true)]
-            unsafe public extern static int BSP_Identify(uint baHandle, UInt32* FARREquested, UInt32* FRRREquested, UInt32* FARPrecedence, UInt32* population, uint binning, uint maxNumRes, UInt32* numRes, uint timeout, UInt32* auditData);
+            unsafe public extern static int BSP_Identify(uint baHandle, UInt32* FARRequested, UInt32* FRRRequested, UInt32* FARPrecedence, UInt32* population, uint binning, uint maxNumRes, UInt32* numRes, uint timeout, UInt32* auditData);
             [DllImport("brcmbsp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true)]
-            unsafe public extern static int BSP_Verify(uint baHandle, UInt32* FARREquested, UInt32* FRRREquested, UInt32* FARPrecedence, UInt32* storedTemplate, UInt32* adaptedBIR, UInt32* result, UInt32* FARAchieved, UInt32* FRRAchieved, UInt32* payLoad, uint timeout, UInt32* auditData);
+            unsafe public extern static int BSP_Verify(uint baHandle, UInt32* FARRequested, UInt32* FRRRequested, UInt32* FARPrecedence, UInt32* storedTemplate, UInt32* adaptedBIR, UInt32* result, UInt32* FARAchieved, UInt32* FRRAchieved, UInt32* payLoad, uint timeout, UInt32* auditData);
             [DllImport("brcmbsp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true)]
             unsafe public extern static UInt32* AllocBioAPI_Input_BIR();
             [DllImport("brcmbsp.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi, ExactSpelling = true)]
@@ -289,10 +289,10 @@ namespace batest
         /// </summary>
         unsafe private void RunTestButton_Click(object sender, EventArgs e)
         {
-            int selectedIndex = TestNameLB.SelectedIndex; ;
+            int selectedIndex = TestNameLB.SelectedIndex;
             UInt32 tstore, privateTemplate;
 
-            UInt32* pSOb;
+            UInt32* pBir;
 
             // Only FARReq is initialised; the other threshold out-values are passed by address for
             // the provider to fill.
@@ -314,7 +314,7 @@ namespace batest
                         MessageBox.Show("BSP Capture succeeded. BSP Provider returned new template handle = " + tstore.ToString());
                         // Checks that the new template handle can be turned into a BIR; the
                         // returned pointer is not kept.
-                        retVal = (UInt32)BIOAPIDll.BSP_GetBIRFromHandle(0, tstore, &pSOb);
+                        retVal = (UInt32)BIOAPIDll.BSP_GetBIRFromHandle(0, tstore, &pBir);
                         if (retVal == 0)
                         {
                             MessageBox.Show("BSP GetBIRFromHandle succeeded.");
@@ -341,12 +341,12 @@ namespace batest
                         // Saved so a later Verify run compares against this enrollment; it stays 0
                         // until an Enroll succeeds.
                         newEnrollTemplate = tstore;
-                        retVal = (UInt32)BIOAPIDll.BSP_GetBIRFromHandle(0, tstore, &pSOb);
+                        retVal = (UInt32)BIOAPIDll.BSP_GetBIRFromHandle(0, tstore, &pBir);
                         if (retVal == 0)
                         {
                             MessageBox.Show("BSP BSP_GetBIRFromHandle succeeded. BSP Provider returned new bir handle = " 
-                                + (*pSOb).ToString());
-                            inputBIR = (uint)pSOb;
+                                + (*pBir).ToString());
+                            inputBIR = (uint)pBir;
                         }
                         else
                         {
@@ -361,11 +361,11 @@ namespace batest
 
                 case 2:
                     // verify against the template enrolled above
-                     pSOb = BIOAPIDll.AllocBioAPI_Input_BIR();
+                     pBir = BIOAPIDll.AllocBioAPI_Input_BIR();
                     // Copied to a local because its address goes to SetBSPBir, and taking the
                     // address of a field of this form would need fixed.
                     privateTemplate = newEnrollTemplate;
-                     if (pSOb == null)
+                     if (pBir == null)
                      {
                          MessageBox.Show("Bir memory allocation failed. ABorting verify operation.");
                          // Nothing was allocated, so returning early leaks nothing.
@@ -373,9 +373,9 @@ namespace batest
                      }
  
                      // Points the allocated input BIR at the enrolled template handle.
-                     BIOAPIDll.SetBSPBir(pSOb, &privateTemplate, 0);
+                     BIOAPIDll.SetBSPBir(pBir, &privateTemplate, 0);
 
-                    retVal = (UInt32)BIOAPIDll.BSP_Verify(0, &FARReq, &FRRReq, &FARPrec, pSOb, null,
+                    retVal = (UInt32)BIOAPIDll.BSP_Verify(0, &FARReq, &FRRReq, &FARPrec, pBir, null,
                                                     &bresult, &fARA, &fRRA, null, 0, null);
 
                     if (retVal != 0)
@@ -396,7 +396,7 @@ namespace batest
                         }
                     }
                     // Freed on both the success and failure paths of Verify.
-                    BIOAPIDll.FreeBioAPI_Input_BIR(pSOb);
+                    BIOAPIDll.FreeBioAPI_Input_BIR(pBir);
                     break;
             }
 
