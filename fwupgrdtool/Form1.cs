@@ -172,7 +172,7 @@ namespace fwupgrdtool
 			toolTip1.SetToolTip(textBox1,resources.GetString("PasswordHelp"));
 			toolTip1.SetToolTip(textBox2,resources.GetString("ChooseFileHelp"));
 			toolTip1.SetToolTip(button1,resources.GetString("StartAction"));
-			helpProvider1.HelpNamespace=((((String)Application.StartupPath) + "\\" + this.GetType().Namespace ) +".chm");
+			helpProvider1.HelpNamespace=Application.StartupPath + EscapeBS + this.GetType().Namespace + ".chm";
 
 			//fill Open dialog file name and initial dir
 			openFileDialog1.Filter = resources.GetString("OpenDialogFilter");
@@ -217,7 +217,7 @@ namespace fwupgrdtool
 			fsSrc.Close();
 
 			SHA1 sha = new SHA1CryptoServiceProvider();
-			ownpass = sha.ComputeHash((new UnicodeEncoding()).GetBytes((string) textBox1.Text));
+			ownpass = sha.ComputeHash((new UnicodeEncoding()).GetBytes(textBox1.Text));
 
 			if (clMode)
 			{
@@ -236,15 +236,15 @@ namespace fwupgrdtool
 			if (result == AUTH_FAILURE)
 			{
 				bool has_null_char = false;
-				ownpass = sha.ComputeHash((new ASCIIEncoding()).GetBytes((string) textBox1.Text));
+				ownpass = sha.ComputeHash((new ASCIIEncoding()).GetBytes(textBox1.Text));
 				result = TPMUpgradeFirmware(ownpass, descriptor, fwimage, codeSize);
 
 				// for Vista, try entered password separated by null as UNICODE or ASCII
 				if (((Form1.tpmlib.usedDll == DLLName) && result == AUTH_FAILURE))
 				{
-					if (!((string) textBox1.Text).EndsWith("\0"))
+					if (!textBox1.Text.EndsWith("\0"))
 					{
-						ownpass = sha.ComputeHash((new UnicodeEncoding()).GetBytes((string) textBox1.Text+(char) '\0'));
+						ownpass = sha.ComputeHash((new UnicodeEncoding()).GetBytes(textBox1.Text+'\0'));
 
 						has_null_char = true;
 						result = TPMUpgradeFirmware(ownpass, descriptor, fwimage, codeSize);
@@ -257,7 +257,7 @@ namespace fwupgrdtool
 						// password that already ends in NUL stops after the first two attempts.
 						if (has_null_char)
 						{
-							ownpass = sha.ComputeHash((new ASCIIEncoding()).GetBytes((string) textBox1.Text+(char) '\0'));
+							ownpass = sha.ComputeHash((new ASCIIEncoding()).GetBytes(textBox1.Text+'\0'));
 							result = TPMUpgradeFirmware(ownpass, descriptor, fwimage, codeSize);
 						}
 					}
@@ -517,7 +517,7 @@ namespace fwupgrdtool
 			if (args.Length==1 
 				&& (args[0]=="/?" || args[0]=="/h"))
 			{
-				string line = "123";
+				string line;
 				TextReader tr = new StreamReader("help.txt");
 				while ( (line=tr.ReadLine())!=null)
 				{
@@ -730,16 +730,16 @@ namespace fwupgrdtool
 				{
 					// The /i exit code is ROM version bytes 2..3 read big-endian. Bytes 01 01 02
 					// 11 give 0x0211 = 529.
-					Environment.ExitCode = (int) IPAddress.NetworkToHostOrder(BitConverter.ToInt16(bRomCodeVersion,2));
-					MsgBytes = new ASCIIEncoding().GetBytes("\r\nExitCode = "+((int) Environment.ExitCode)+NewLineSpl);
+					Environment.ExitCode = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(bRomCodeVersion,2));
+					MsgBytes = new ASCIIEncoding().GetBytes(NewLineSpl+"ExitCode = "+Environment.ExitCode+NewLineSpl);
 					System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
 				}
 				else if (getfwver)
 				{
 					// The /v exit code is the two bFWVersion bytes read big-endian. It stays 0 if
 					// no version was read.
-					Environment.ExitCode = (int) IPAddress.NetworkToHostOrder(BitConverter.ToInt16(bFWVersion,0));
-					MsgBytes = new ASCIIEncoding().GetBytes("\r\nExitCode = "+((int) Environment.ExitCode)+NewLineSpl);
+					Environment.ExitCode = IPAddress.NetworkToHostOrder(BitConverter.ToInt16(bFWVersion,0));
+					MsgBytes = new ASCIIEncoding().GetBytes(NewLineSpl+"ExitCode = "+Environment.ExitCode+NewLineSpl);
 					System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
 				}
 				else if  (myform.passwordMissing)
@@ -800,15 +800,13 @@ namespace fwupgrdtool
 			byte [] CreateEkPair = new byte[54] {
 			0,0xc1, 0,0,0,0x36, 0x00, 0,0, 0x78, 0x89,0x09,0x57, 0xcd , 0xa7,0x2c,0x32,0x9e, 0x21 , 0xea, 
 			0xd, 0x69, 0x43, 0x84, 0xc6, 0xbf, 0x83  , 0x33 ,0xf2 ,0xfd, 0, 0, 0, 0x1, 0, 0x3, 0, 0x3, 0, 0, 0, 0xc, 0, 0, 8, 0, 0, 0, 0, 0x2, 0,  0, 0, 0 };
-			string digest;
 			byte[] MsgBytes;
 			byte[] CreateEkResult = new byte[1024];
 			uint EKsize= (uint) CreateEkResult.Length;
 			int CreateEKReturnCode;
 			ResourceManager resources = new ResourceManager("fwupgrdtool.fwupgrdtool", Assembly.GetExecutingAssembly());
 
-			digest = resources.GetString("CreateEKStr");
-			MsgBytes = new ASCIIEncoding().GetBytes(NewLine+digest+NewLine);
+			MsgBytes = new ASCIIEncoding().GetBytes(NewLine+resources.GetString("CreateEKStr")+NewLine);
 			System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
 			CreateEKReturnCode= tpmlib.TDDL_TransmitData(CreateEkPair, (uint) CreateEkPair.Length, CreateEkResult, &EKsize);
 			if ( CreateEKReturnCode == 0 ) 
@@ -817,14 +815,12 @@ namespace fwupgrdtool
 			}
 			if (CreateEKReturnCode == 0)
 			{
-				digest = resources.GetString("CreateEKSuccess");
-				MsgBytes = new ASCIIEncoding().GetBytes(digest+NewLine);
+				MsgBytes = new ASCIIEncoding().GetBytes(resources.GetString("CreateEKSuccess")+NewLine);
 				System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
 			}
 			else
 			{
-				digest = resources.GetString("CreateEKFailed");
-				MsgBytes = new ASCIIEncoding().GetBytes(digest+NewLine);
+				MsgBytes = new ASCIIEncoding().GetBytes(resources.GetString("CreateEKFailed")+NewLine);
 				System.Console.OpenStandardOutput().Write(MsgBytes, 0, MsgBytes.Length);
 				Environment.ExitCode = 0x04;
 			}
@@ -853,7 +849,7 @@ namespace fwupgrdtool
 				counter = IPAddress.NetworkToHostOrder( BitConverter.ToInt16(upgradeInfoResult,TCPA_DATA_OFFSET));
 				Array.Copy(upgradeInfoResult,TCPA_DATA_OFFSET+2, upgradeInfo, 0, counter);
 
-				if ((byte) upgradeInfoResult[TCPA_DATA_OFFSET+3] > 0x01)
+				if (upgradeInfoResult[TCPA_DATA_OFFSET+3] > 0x01)
 				{
 					Array.Copy(upgradeInfoResult,TCPA_DATA_OFFSET+2+24, bRomCodeVersion, 0, 4);
 
@@ -935,7 +931,7 @@ namespace fwupgrdtool
 					}
 					if (status == 0)
 					{
-						label3.Text=label3.Text+" "+((byte) currentFWversion[16])+dots+((byte) currentFWversion[17])+dots+((byte) currentFWversion[18])+dots+((byte) currentFWversion[19]);
+						label3.Text=label3.Text+" "+currentFWversion[16]+dots+currentFWversion[17]+dots+currentFWversion[18]+dots+currentFWversion[19];
 						// bFWVersion keeps the two bytes after the major pair. The /v exit code is
 						// built from them.
 						Array.Copy(currentFWversion,18,bFWVersion,0,2);
@@ -943,7 +939,7 @@ namespace fwupgrdtool
 				}
 				else
 				{
-					label3.Text=label3.Text+" "+((byte) currentFWversion[14])+dots+((byte) currentFWversion[SCL_OFFSET])+dots+((byte) currentFWversion[16])+dots+((byte) currentFWversion[17]);
+					label3.Text=label3.Text+" "+currentFWversion[14]+dots+currentFWversion[15]+dots+currentFWversion[16]+dots+currentFWversion[17];
 					Array.Copy(currentFWversion,16,bFWVersion,0,2);
 				}
 
@@ -1048,8 +1044,6 @@ namespace fwupgrdtool
 			byte[] inParamDigest = new byte[TCPA_HASH_SIZE];
 
 			// internal vars
-			uint oStatus;
-			uint workLen;
 			byte[] MsgBytes;
 			int ret = 0;
 
@@ -1072,9 +1066,9 @@ namespace fwupgrdtool
 			// Unauthorized form of the first FieldUpgrade command: 11 bytes, subcommand 5. It is
 			// sent as-is when bit 0x02 of upgradeInfo[3] is clear.
 			fieldUpgradeCmd[1]  = 0xc1;
-			fieldUpgradeCmd[5] = (byte) 11;
+			fieldUpgradeCmd[5] = 11;
 			fieldUpgradeCmd[9] = TPM_ORD_FieldUpgrade;
-			fieldUpgradeCmd[TCPA_DATA_OFFSET] = (byte) 5;
+			fieldUpgradeCmd[TCPA_DATA_OFFSET] = 5;
 
 			// Bit 0x02 of upgradeInfo[3] is the same bit that shows the password field and routes
 			// Main into the owner-password branch.
@@ -1093,7 +1087,6 @@ namespace fwupgrdtool
 				else
 				{
 					// create inParamDigest
-					oStatus = (uint) IPAddress.HostToNetworkOrder((int) authHandle);
 					// The inParamDigest input is 5 bytes: the ordinal as a big-endian 32-bit value
 					// followed by the subcommand byte copied from fieldUpgradeCmd[10].
 					Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int) TPM_ORD_FieldUpgrade)),
@@ -1103,26 +1096,25 @@ namespace fwupgrdtool
 					inParamDigest = sha.ComputeHash(Cmdbuffer);
 					
 					//Create authorization HMAC
-					authInData[60] = (byte) 0x00;
+					authInData[60] = 0x00;
 					Array.Copy(inParamDigest,0,authInData,0,TCPA_HASH_SIZE);
 					Array.Copy(nonceEven, 0, authInData, TCPA_HASH_SIZE, TCPA_HASH_SIZE);
 					Array.Copy(nonceOdd,0,authInData,TCPA_HASH_SIZE*2,TCPA_HASH_SIZE);
 
-					HMACSHA1 hmacsha = new HMACSHA1((byte[]) ownpass);
+					HMACSHA1 hmacsha = new HMACSHA1(ownpass);
 					hmac = hmacsha.ComputeHash(authInData);
 
-					workLen = oStatus;                              //the Authhandle
-					Array.Copy(BitConverter.GetBytes(workLen),0,fieldUpgradeCmd,cmdLen,4);
+					Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int) authHandle)),0,fieldUpgradeCmd,cmdLen,4);	// the auth handle
 					cmdLen += 4;
 
-					Array.Copy(nonceOdd,0,fieldUpgradeCmd,cmdLen,20);		// nonceOdd
-					cmdLen += 20;
+					Array.Copy(nonceOdd,0,fieldUpgradeCmd,cmdLen,TCPA_NONCE_SIZE);		// nonceOdd
+					cmdLen += TCPA_NONCE_SIZE;
 
-					fieldUpgradeCmd[cmdLen] = (byte) 0x00;					// continue authsession boolean
+					fieldUpgradeCmd[cmdLen] = 0x00;					// continue authsession boolean
 					cmdLen++;
 
-					Array.Copy(hmac,0,fieldUpgradeCmd,cmdLen,20);		// the HMAC	
-					cmdLen += 20;
+					Array.Copy(hmac,0,fieldUpgradeCmd,cmdLen,TCPA_HASH_SIZE);		// the HMAC	
+					cmdLen += TCPA_HASH_SIZE;
 
 					// The size is rewritten after the auth block is appended: 11 + 4 + 20 + 1 + 20
 					// = 56 bytes. The tag changes from 0xc1 to 0xc2 together with it.
@@ -1152,27 +1144,27 @@ namespace fwupgrdtool
 					// The return code is copied without byte swapping, so it stays in wire order.
 					// The ordinal is swapped to big-endian. The 8 hashed bytes are returnCode ||
 					// ordinal.
-					Array.Copy(BitConverter.GetBytes((int) BitConverter.ToInt32(CmdResult,TCPA_RETURN_OFFSET)),0,outParamDigestInput,0,4);
-					Array.Copy(BitConverter.GetBytes((int) IPAddress.HostToNetworkOrder((int) TPM_ORD_FieldUpgrade)),0,outParamDigestInput,4,4);
+					Array.Copy(BitConverter.GetBytes(BitConverter.ToInt32(CmdResult,TCPA_RETURN_OFFSET)),0,outParamDigestInput,0,4);
+					Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder((int) TPM_ORD_FieldUpgrade)),0,outParamDigestInput,4,4);
 					SHA1 sha = new SHA1CryptoServiceProvider();
 					outParamDigest = sha.ComputeHash(outParamDigestInput);
 
 					// The flag byte takes the response's own continue flag. The outgoing HMAC used
 					// 0 in this position.
-					authInData[60] = CmdResult[responseSize-20-1];
+					authInData[60] = CmdResult[responseSize-TCPA_HASH_SIZE-1];
 
 					Array.Copy(outParamDigest,0,authInData,0,TCPA_HASH_SIZE);
 					Array.Copy(CmdResult,responseSize-TCPA_HASH_SIZE*2-1,authInData, TCPA_HASH_SIZE,TCPA_HASH_SIZE);
 					Array.Copy(nonceOdd,0,authInData,TCPA_HASH_SIZE*2,TCPA_HASH_SIZE);
 
-					HMACSHA1 hmacsha = new HMACSHA1((byte[]) ownpass);
+					HMACSHA1 hmacsha = new HMACSHA1(ownpass);
 					hmac = hmacsha.ComputeHash(authInData);
 					
 					// A single mismatching byte rejects the response and returns AUTH_FAILURE. The
 					// password retries in upgradeFromFile depend on this value.
 					for (int index =0; index<hmac.Length; index++)
 					{
-						if (hmac[index]!= CmdResult[responseSize-20+index])
+						if (hmac[index]!= CmdResult[responseSize-TCPA_HASH_SIZE+index])
 						{
 							if (!clMode)
 							{
@@ -1205,8 +1197,8 @@ namespace fwupgrdtool
 			Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(SCL_SIZE)),0,upgradeStartCmd,(TCPA_DATA_OFFSET+1),4);
 			upgradeStartCmd[1] = 0xc1;
 			upgradeStartCmd[TCPA_DATA_OFFSET-1] =  TPM_ORD_FieldUpgrade;
-			upgradeStartCmd[TCPA_DATA_OFFSET] =  (byte) 2;
-			cmdLen = (uint)  (SCL_OFFSET+SCL_SIZE+SIGSIZE);
+			upgradeStartCmd[TCPA_DATA_OFFSET] =  2;
+			cmdLen = SCL_OFFSET+SCL_SIZE+SIGSIZE;
 			
 			//initial FW update packet
 			upgradeStartResult[9]=0x1f;
@@ -1236,7 +1228,7 @@ namespace fwupgrdtool
 					Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(codeSize)),0,upgradeUpdateCmd,(TCPA_DATA_OFFSET+1),4);
 				}
 				upgradeUpdateCmd[TCPA_DATA_OFFSET-1] =  TPM_ORD_FieldUpgrade;
-				upgradeUpdateCmd[TCPA_DATA_OFFSET] =  (byte) 3;
+				upgradeUpdateCmd[TCPA_DATA_OFFSET] =  3;
 
 				progressBar1.Maximum = codeSize;
 
@@ -1271,7 +1263,7 @@ namespace fwupgrdtool
 						}
 						else
 						{
-							System.Console.OpenStandardOutput().WriteByte((byte) 0x2E);
+							System.Console.OpenStandardOutput().WriteByte(dot);
 						}
 					}
 					else
@@ -1285,20 +1277,19 @@ namespace fwupgrdtool
 
 				if (clMode)
 				{
-					// In command-line mode this writes 0x0A, a line feed, ending the row of
-					// progress dots.
-					System.Console.OpenStandardOutput().WriteByte((byte) TCPA_DATA_OFFSET);
+					// In command-line mode a line feed ends the row of progress dots.
+					System.Console.OpenStandardOutput().WriteByte(nLine);
 				}
 				// The final command uses subcommand 4. Its total size includes the trailing
 				// 256-byte signature, while the length field at offset 11 counts only the
 				// remaining code.
-				Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(codeSize+15+256)),0,upgradeUpdateCmd,2,4);
-				upgradeUpdateCmd[TCPA_DATA_OFFSET] =  (byte) 4;
+				Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(codeSize+15+SIGSIZE)),0,upgradeUpdateCmd,2,4);
+				upgradeUpdateCmd[TCPA_DATA_OFFSET] =  4;
 
 				Array.Copy(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(codeSize)),0,upgradeUpdateCmd,(TCPA_DATA_OFFSET+1),4);
 				// The signature is copied to directly after the remaining code. Its source,
 				// codeOffset + codeSize, is the last 256 bytes of the image.
-				Array.Copy(data, codeOffset+codeSize, upgradeUpdateCmd, codeSize+15, 256);
+				Array.Copy(data, codeOffset+codeSize, upgradeUpdateCmd, codeSize+15, SIGSIZE);
 
 				if (codeSize>0)
 				{
@@ -1306,7 +1297,7 @@ namespace fwupgrdtool
 				}
 
 				upgradeUpdateResult[9]=0x1f;
-				ret = tpmlib.TDDL_TransmitData(upgradeUpdateCmd, (uint) (codeSize+256+15), upgradeUpdateResult, &CmdResultSize);
+				ret = tpmlib.TDDL_TransmitData(upgradeUpdateCmd, (uint) (codeSize+SIGSIZE+15), upgradeUpdateResult, &CmdResultSize);
 				if (ret == 0)
 				{
 					ret = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(upgradeUpdateResult,TCPA_RETURN_OFFSET));
@@ -1357,7 +1348,7 @@ namespace fwupgrdtool
 
 			*authHandle = (uint) IPAddress.NetworkToHostOrder(BitConverter.ToInt32(OIAP_RESULT,TCPA_DATA_OFFSET));
 			// Offset 0xe = 14 is the nonceEven, directly after the 4-byte handle at offset 10.
-			Array.Copy(OIAP_RESULT, 0xe, nonce, 0 , 20);
+			Array.Copy(OIAP_RESULT, 0xe, nonce, 0 , TCPA_NONCE_SIZE);
 			return ret;
 		}
 
@@ -1487,7 +1478,7 @@ namespace fwupgrdtool
 					return tpmlib3.TDDL_Open();
 				}
 				// An unknown driver name returns 1, which Main treats as an open failure.
-				return (uint) 1;
+				return 1;
 			}
 
 			/// <summary>
@@ -1513,7 +1504,7 @@ namespace fwupgrdtool
 					return tpmlib3.TDDL_Close();
 				}
 
-				return (uint) 1;
+				return 1;
 			}
 
 			/// <summary>
@@ -1532,7 +1523,7 @@ namespace fwupgrdtool
 				if (usedDll == DLLName)
 				{
 					// Locality 0 and priority 200 are passed to every TBS submit.
-					ret = Tbsip_Submit_Command(lContext, 0, (uint) 200, input, inlen, output, outLen);             
+					ret = Tbsip_Submit_Command(lContext, 0, 200, input, inlen, output, outLen);             
 				}
 				// use the built in TPM LIBs
 				else if (usedDll == DLLName1)
